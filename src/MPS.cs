@@ -209,7 +209,7 @@ namespace PelteTor.Modules.MPS
                     mpscfg = new MPSCfg();
                 }
 
-                if (mpscfg.IsTTYAMA)
+                if (mpscfg.enable && mpscfg.IsTTYAMA)
                 {
                     InitSerialPort();
                     if (serialPort.IsOpen)
