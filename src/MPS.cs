@@ -192,7 +192,7 @@ namespace PelteTor.Modules.MPS
         private void InitSerialPort()
         {
             // Open throws if the port is missing or busy. The exception reaches the catch in
-            // Initialization, and IitMPS is skipped.
+            // Initialization, and InitMPS is skipped.
             serialPort = new SerialPort(mpscfg.SerialPortCfg.portName, mpscfg.SerialPortCfg.baudRate, mpscfg.SerialPortCfg.parity, mpscfg.SerialPortCfg.dataBits, mpscfg.SerialPortCfg.stopBits);
             serialPort.Open();
             IsRun = true;
@@ -214,7 +214,7 @@ namespace PelteTor.Modules.MPS
                     InitSerialPort();
                     if (serialPort.IsOpen)
                     {
-                        IitMPS();
+                        InitMPS();
                     }
                 }
             }
@@ -228,7 +228,7 @@ namespace PelteTor.Modules.MPS
         /// Handshake in a fixed order: status, then version, then start measurement. Any failed
         /// step logs and returns false without sending the later ones.
         /// </summary>
-        public bool IitMPS()
+        public bool InitMPS()
         {
             try
             {
