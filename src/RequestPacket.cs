@@ -191,7 +191,7 @@ namespace PelteTor.Modules.MPS
             {
                 return new ANSWER
                 {
-                    CYCLE_COUNT = (int)reader.ReadInt32(),
+                    CYCLE_COUNT = reader.ReadInt32(),
                     CONC = reader.ReadSingle(),
                     ID = (GasId)reader.ReadUInt32(),
                     TEMP = reader.ReadSingle(),
