@@ -243,7 +243,7 @@ namespace PelteTor.Modules.MPS
                     {
                         // Only success of the exchange is checked. The version payload itself is
                         // never read.
-                        if (SendPacket(CommandId.Version, null, out ResponsePacket responsePacket1))
+                        if (SendPacket(CommandId.Version, null, out _))
                         {
                             MeasurementCommand cmd = new MeasurementCommand
                             {
@@ -253,7 +253,7 @@ namespace PelteTor.Modules.MPS
                                 Mode = MeasurementMode.MPS_CONT
                             };
                             // With ISO unit 0 and continuous mode 2, the payload byte is 0x02.
-                            if (SendPacket(CommandId.Measurement, new byte[] { cmd.ToByte() }, out ResponsePacket responsePacket3))
+                            if (SendPacket(CommandId.Measurement, new byte[] { cmd.ToByte() }, out _))
                             {
                                 IsRun = true;
                                 return true;
